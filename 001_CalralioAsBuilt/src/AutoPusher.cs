@@ -286,7 +286,7 @@ namespace Calralio.AsBuilt
                 };
 
                 PushResult result = await PushRunner.RunAsync(
-                    new GitHubClient(Settings.LoadToken(), "AsBuilt-SSMS/1.0", null),
+                    new GitHubClient(Settings.LoadToken(), "AsBuilt-SSMS/1.0", Settings.ApiUrl),
                     push,
                     cancel =>
                     {
@@ -395,7 +395,7 @@ namespace Calralio.AsBuilt
             };
 
             PushResult result = await PushRunner.RunAsync(
-                new GitHubClient(Settings.LoadToken(), "AsBuilt-SSMS/1.0", null),
+                new GitHubClient(Settings.LoadToken(), "AsBuilt-SSMS/1.0", Settings.ApiUrl),
                 push,
                 cancel => PushCommand.ScriptServer(selection, settings, null, cancel),
                 null,

@@ -52,6 +52,7 @@ namespace Calralio.AsBuilt
             public int AutoPushMinutes = 15;
             public string DefaultBranch = "main";
             public string OAuthClientId;
+            public string ApiUrl;
             public string SignedInAs = "";
             public ScriptSettings Scripting = new ScriptSettings();
             public List<SavedTarget> Targets = new List<SavedTarget>();
@@ -77,6 +78,12 @@ namespace Calralio.AsBuilt
         public static string OAuthClientId
         {
             get { return Read().OAuthClientId; }
+        }
+
+        /// <summary>GitHub Enterprise Server's API for automatic pushes; null for GitHub itself.</summary>
+        public static string ApiUrl
+        {
+            get { return Read().ApiUrl; }
         }
 
         public static string SignedInAs

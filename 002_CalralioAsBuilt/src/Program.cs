@@ -414,7 +414,7 @@ Exit codes: 0 pushed or already up to date, 1 error, 2 bad arguments.";
         private static async System.Threading.Tasks.Task<int> StoreTokenAsync(string token, CancellationToken ct)
         {
             if (string.IsNullOrWhiteSpace(token)) throw new ArgumentException("No token entered.");
-            var client = new GitHubClient(token, "AsBuilt-CLI/1.0", null);
+            var client = new GitHubClient(token, "AsBuilt-CLI/1.0", Settings.ApiUrl);
             // The token is checked against GitHub before saving, so a token that GitHub rejects is
             // never stored.
             string login = await client.GetLoginAsync(ct).ConfigureAwait(false);
