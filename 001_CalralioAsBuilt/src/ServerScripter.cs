@@ -143,7 +143,7 @@ namespace Calralio.AsBuilt
             var hashes = new Dictionary<string, string>(StringComparer.Ordinal);
             try
             {
-                DataTable t = server.Databases["master"].ExecuteWithResults("SELECT name, password_hash FROM sys.sql_logins").Tables[0];
+                DataTable t = server.ConnectionContext.ExecuteWithResults("SELECT name, password_hash FROM sys.sql_logins").Tables[0];
                 foreach (DataRow r in t.Rows)
                 {
                     var bytes = r["password_hash"] as byte[];

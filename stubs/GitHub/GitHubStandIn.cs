@@ -97,6 +97,18 @@ namespace Calralio.AsBuilt.Stubs
             }
         }
 
+        /// <summary>The files on a branch, path to text; null when there is no such repository or branch.</summary>
+        public Dictionary<string, string> Files(string fullName, string branch)
+        {
+            lock (_gate)
+            {
+                var repo = _repos.FirstOrDefault(r => Same(r.FullName, fullName));
+                string head;
+                if (repo == null || !repo.Heads.TryGetValue(branch, out head)) return null;
+                return Flatten(_commits[head].Tree).ToDictionary(f => f.Key, f => Encoding.UTF8.GetString(_blobs[f.Value]));
+            }
+        }
+
         public void Start(int port)
         {
             Port = port;

@@ -84,7 +84,10 @@ namespace Microsoft.SqlServer.Management.Common
 
         public string ServerInstance { get; private set; }
 
-        internal bool Connected;
+        public System.Data.DataSet ExecuteWithResults(string sqlCommand)
+        {
+            return Microsoft.SqlServer.Management.Smo.Catalog.Select(Microsoft.SqlServer.Management.Smo.Catalog.Server(ServerInstance), sqlCommand);
+        }
 
         public bool IsInFixedServerRole(FixedServerRoles role)
         {
@@ -92,10 +95,8 @@ namespace Microsoft.SqlServer.Management.Common
             return role == FixedServerRoles.SysAdmin && Microsoft.SqlServer.Management.Smo.Catalog.Bool(server, "sysadmin");
         }
 
-        public void Disconnect()
-        {
-            Connected = false;
-        }
+        /// <summary>Nothing stays open between calls here.</summary>
+        public void Disconnect() { }
     }
 
     public class ConnectionFailureException : Exception

@@ -105,44 +105,9 @@ namespace Microsoft.SqlServer.Management.Smo
         /// <summary>An optimisation on SQL Server; nothing to do over a catalog.</summary>
         public void PrefetchObjects(Type objectType, ScriptingOptions scriptingOptions) { }
 
-        /// <summary>
-        /// Runs only a plain "SELECT columns FROM view" over the rows the catalog holds for that view
-        /// (the server's "rows"); anything else fails as an unsupported statement would.
-        /// </summary>
         public DataSet ExecuteWithResults(string sqlCommand)
         {
-            var m = Regex.Match(sqlCommand ?? "", @"^\s*SELECT\s+(?<cols>[\w\[\]]+(\s*,\s*[\w\[\]]+)*)\s+FROM\s+(?<view>[\w\[\]]+\.[\w\[\]]+)\s*;?\s*$", RegexOptions.IgnoreCase);
-            if (!m.Success)
-                throw new ExecutionFailureException("An exception occurred while executing a Transact-SQL statement or batch.",
-                    new Exception("The SQL Server stand-in runs only SELECT columns FROM view."));
-            var view = m.Groups["view"].Value.Replace("[", "").Replace("]", "");
-            var rows = Catalog.List(Catalog.Obj(Owner.Entry, "rows"), view.ToLowerInvariant());
-            var table = new DataTable();
-            foreach (var c in m.Groups["cols"].Value.Split(','))
-                table.Columns.Add(c.Trim().Trim('[', ']'), typeof(object));
-            foreach (var r in rows)
-            {
-                var row = table.NewRow();
-                foreach (DataColumn c in table.Columns)
-                {
-                    object v;
-                    if (!r.TryGetValue(c.ColumnName, out v))
-                        throw new ExecutionFailureException("An exception occurred while executing a Transact-SQL statement or batch.",
-                            new Exception("Invalid column name '" + c.ColumnName + "'."));
-                    row[c] = v is string && ((string)v).StartsWith("0x") ? (object)Hex((string)v) : v ?? DBNull.Value;
-                }
-                table.Rows.Add(row);
-            }
-            var set = new DataSet();
-            set.Tables.Add(table);
-            return set;
-        }
-
-        static byte[] Hex(string s)
-        {
-            var bytes = new byte[(s.Length - 2) / 2];
-            for (var i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(s.Substring(2 + 2 * i, 2), 16);
-            return bytes;
+            return Catalog.Select(Owner.Entry, sqlCommand);
         }
     }
 
