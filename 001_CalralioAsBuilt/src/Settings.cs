@@ -94,7 +94,7 @@ namespace Calralio.AsBuilt
 
         public static int AutoPushMinutes
         {
-            get { return Math.Max(1, Read().AutoPushMinutes); }
+            get { return Read().AutoPushMinutes; }
         }
 
         public static string DefaultBranch
