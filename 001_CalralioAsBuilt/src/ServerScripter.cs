@@ -54,14 +54,11 @@ namespace Calralio.AsBuilt
             Report(progress, "Reading server objects from " + server.Name + "...");
             Dictionary<string, string> hashes = settings.IncludePasswordHashes ? PasswordHashes(server, result) : null;
 
-            var logins = new List<Login>();
-            foreach (Login l in server.Logins)
-                if (!l.Name.StartsWith("##") && !l.Name.StartsWith("NT SERVICE\\", StringComparison.OrdinalIgnoreCase)
-                    && !l.Name.StartsWith("NT AUTHORITY\\", StringComparison.OrdinalIgnoreCase))
-                    logins.Add(l);
-            logins.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
-            foreach (Login l in logins)
+            foreach (Login l in Sorted(server.Logins))
             {
+                // Certificate-mapped (##...##) and service logins come with SQL Server itself.
+                if (l.Name.StartsWith("##") || l.Name.StartsWith("NT SERVICE\\", StringComparison.OrdinalIgnoreCase)
+                    || l.Name.StartsWith("NT AUTHORITY\\", StringComparison.OrdinalIgnoreCase)) continue;
                 string hash = null;
                 if (hashes != null && l.LoginType == LoginType.SqlLogin) hashes.TryGetValue(l.Name, out hash);
                 Add(result, paths, scripter, "Logins", l.Name, l, progress, ct,
@@ -86,14 +83,9 @@ namespace Calralio.AsBuilt
                 Add(result, paths, scripter, "ServerRoles", r.Name, r, progress, ct, extra.Length == 0 ? null : extra.ToString());
             }
 
-            foreach (LinkedServer s in Sorted(server.LinkedServers))
-                Add(result, paths, scripter, "LinkedServers", s.Name, s, progress, ct, null);
-
-            foreach (Credential c in Sorted(server.Credentials))
-                Add(result, paths, scripter, "Credentials", c.Name, c, progress, ct, null);
-
-            foreach (ServerDdlTrigger t in Sorted(server.Triggers))
-                Add(result, paths, scripter, "ServerTriggers", t.Name, t, progress, ct, null);
+            AddAll(result, paths, scripter, "LinkedServers", server.LinkedServers, progress, ct);
+            AddAll(result, paths, scripter, "Credentials", server.Credentials, progress, ct);
+            AddAll(result, paths, scripter, "ServerTriggers", server.Triggers, progress, ct);
 
             ct.ThrowIfCancellationRequested();
             JobServer agent = null;
@@ -105,12 +97,9 @@ namespace Calralio.AsBuilt
             }
             if (agent != null)
             {
-                foreach (Operator o in Sorted(agent.Operators))
-                    Add(result, paths, scripter, "Agent/Operators", o.Name, o, progress, ct, null);
-                foreach (Alert a in Sorted(agent.Alerts))
-                    Add(result, paths, scripter, "Agent/Alerts", a.Name, a, progress, ct, null);
-                foreach (ProxyAccount p in Sorted(agent.ProxyAccounts))
-                    Add(result, paths, scripter, "Agent/Proxies", p.Name, p, progress, ct, null);
+                AddAll(result, paths, scripter, "Agent/Operators", agent.Operators, progress, ct);
+                AddAll(result, paths, scripter, "Agent/Alerts", agent.Alerts, progress, ct);
+                AddAll(result, paths, scripter, "Agent/Proxies", agent.ProxyAccounts, progress, ct);
             }
 
             ct.ThrowIfCancellationRequested();
@@ -160,17 +149,19 @@ namespace Calralio.AsBuilt
             return hashes;
         }
 
-        static List<T> Sorted<T>(System.Collections.IEnumerable items) where T : NamedSmoObject
+        static List<NamedSmoObject> Sorted(System.Collections.IEnumerable items)
         {
-            var list = new List<T>();
-            foreach (T i in items) list.Add(i);
+            var list = new List<NamedSmoObject>();
+            foreach (NamedSmoObject i in items) list.Add(i);
             list.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
             return list;
         }
 
-        static List<NamedSmoObject> Sorted(System.Collections.IEnumerable items)
+        static void AddAll(ScriptResult result, PathAllocator paths, Scripter scripter, string folder,
+            System.Collections.IEnumerable items, IProgress<string> progress, CancellationToken ct)
         {
-            return Sorted<NamedSmoObject>(items);
+            foreach (NamedSmoObject o in Sorted(items))
+                Add(result, paths, scripter, folder, o.Name, o, progress, ct, null);
         }
 
         static void Add(ScriptResult result, PathAllocator paths, Scripter scripter, string folder, string name,

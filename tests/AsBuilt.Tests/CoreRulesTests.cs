@@ -14,14 +14,6 @@ namespace Calralio.AsBuilt.Tests
             return new ExistingEntry { Path = path, Sha = TreePlanner.BlobSha(content), Type = "blob" };
         }
 
-        static ScriptResult Scripted(params string[] pathsAndContents)
-        {
-            var r = new ScriptResult();
-            for (var i = 0; i < pathsAndContents.Length; i += 2)
-                r.Files.Add(new ScriptedFile { Path = pathsAndContents[i], Content = pathsAndContents[i + 1] });
-            return r;
-        }
-
         [Fact]
         public void BlobShaIsGits()
         {
@@ -44,7 +36,7 @@ namespace Calralio.AsBuilt.Tests
                 Blob("Tables/dbo.OtherFolder.sql", "x"),
                 new ExistingEntry { Path = "db/Tables", Type = "tree", Sha = "t" }
             };
-            var scripted = Scripted("Tables/dbo.Same.sql", "same", "Tables/dbo.Changed.sql", "new", "Views/dbo.New.sql", "v");
+            var scripted = Support.Scripted("Tables/dbo.Same.sql", "same", "Tables/dbo.Changed.sql", "new", "Views/dbo.New.sql", "v");
             scripted.KeepPaths.Add("Tables/dbo.Kept.sql");
             scripted.UnmanagedFolders.Add("AgentJobs");
 
@@ -56,7 +48,7 @@ namespace Calralio.AsBuilt.Tests
 
             // Without a repository everything is new; with only unchanged files the plan is empty.
             Assert.Equal(3, TreePlanner.Plan(null, scripted, "").Added);
-            Assert.True(TreePlanner.Plan(new[] { Blob("A/x.sql", "1") }, Scripted("A/x.sql", "1"), "").IsEmpty);
+            Assert.True(TreePlanner.Plan(new[] { Blob("A/x.sql", "1") }, Support.Scripted("A/x.sql", "1"), "").IsEmpty);
         }
 
         [Fact]

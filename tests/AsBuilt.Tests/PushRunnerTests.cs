@@ -21,26 +21,18 @@ namespace Calralio.AsBuilt.Tests
             return PushRunner.RunAsync(Support.Client(_gh, token), target, ct => scripted, progress, CancellationToken.None, dryRun).GetAwaiter().GetResult();
         }
 
-        static ScriptResult Scripted(params string[] pathsAndContents)
-        {
-            var r = new ScriptResult();
-            for (var i = 0; i < pathsAndContents.Length; i += 2)
-                r.Files.Add(new ScriptedFile { Path = pathsAndContents[i], Content = pathsAndContents[i + 1] });
-            return r;
-        }
-
         [Fact]
         public void CreatesCommitsAndPlansAgainstWhatIsThere()
         {
-            var first = Push("octo/db", Scripted("Tables/a.sql", "A ü\r\n", "Tables/b.sql", "B", "AgentJobs/j.sql", "J", "Views/v.sql", "V"));
+            var first = Push("octo/db", Support.Scripted("Tables/a.sql", "A ü\r\n", "Tables/b.sql", "B", "AgentJobs/j.sql", "J", "Views/v.sql", "V"));
             Assert.True(first.RepoCreated);
             Assert.Equal(4, first.Added);
             Assert.Equal("https://github.com/octo/db/commit/" + first.CommitSha, first.CommitUrl);
             Assert.Contains("README.md", _gh.Files("octo/db", "main").Keys);
 
-            Assert.True(Push("octo/db", Scripted("Tables/a.sql", "A ü\r\n", "Tables/b.sql", "B", "AgentJobs/j.sql", "J", "Views/v.sql", "V")).NoChanges);
+            Assert.True(Push("octo/db", Support.Scripted("Tables/a.sql", "A ü\r\n", "Tables/b.sql", "B", "AgentJobs/j.sql", "J", "Views/v.sql", "V")).NoChanges);
 
-            var next = Scripted("Tables/a.sql", "A2", "Views/w.sql", "W");
+            var next = Support.Scripted("Tables/a.sql", "A2", "Views/w.sql", "W");
             next.KeepPaths.Add("Tables/b.sql");
             next.UnmanagedFolders.Add("AgentJobs");
             var r = Push("octo/db", next);
@@ -54,11 +46,11 @@ namespace Calralio.AsBuilt.Tests
         public void FolderBranchDryRunAndEmptyRepository()
         {
             _gh.AddRepo("octo/empty", true, false);
-            var dry = Push("octo/empty", Scripted("Tables/a.sql", "A"), t => t.Folder = "x", dryRun: true);
+            var dry = Push("octo/empty", Support.Scripted("Tables/a.sql", "A"), t => t.Folder = "x", dryRun: true);
             Assert.Equal(1, dry.Added);
             Assert.Null(_gh.Files("octo/empty", "main"));
 
-            var r = Push("octo/empty", Scripted("Tables/a.sql", "A"), t => { t.Folder = "one/two"; t.Branch = "schema"; });
+            var r = Push("octo/empty", Support.Scripted("Tables/a.sql", "A"), t => { t.Folder = "one/two"; t.Branch = "schema"; });
             Assert.True(r.BranchCreated);
             Assert.Equal(new[] { "README.md", "one/two/Tables/a.sql" }, _gh.Files("octo/empty", "schema").Keys);
             Assert.Equal(new[] { "README.md" }, _gh.Files("octo/empty", "main").Keys);
@@ -68,14 +60,14 @@ namespace Calralio.AsBuilt.Tests
         public void RefusesPublicMixedAndEmptyResults()
         {
             _gh.AddRepo("octo/open", false, true);
-            Assert.Throws<PublicRepoException>(() => Push("octo/open", Scripted("Tables/a.sql", "A")));
-            Assert.Equal(1, Push("octo/open", Scripted("Tables/a.sql", "A"), t => t.AllowPublicRepo = true).Added);
+            Assert.Throws<PublicRepoException>(() => Push("octo/open", Support.Scripted("Tables/a.sql", "A")));
+            Assert.Equal(1, Push("octo/open", Support.Scripted("Tables/a.sql", "A"), t => t.AllowPublicRepo = true).Added);
 
-            Assert.Throws<MixedRepoException>(() => Push("octo/open", Scripted("Logins/sa.sql", "L"), t => { t.Kind = PushKind.Server; t.AllowPublicRepo = true; }));
-            Assert.Equal(1, Push("octo/open", Scripted("Logins/sa.sql", "L"), t => { t.Kind = PushKind.Server; t.AllowPublicRepo = true; t.AllowMixedRepo = true; }).Added);
+            Assert.Throws<MixedRepoException>(() => Push("octo/open", Support.Scripted("Logins/sa.sql", "L"), t => { t.Kind = PushKind.Server; t.AllowPublicRepo = true; }));
+            Assert.Equal(1, Push("octo/open", Support.Scripted("Logins/sa.sql", "L"), t => { t.Kind = PushKind.Server; t.AllowPublicRepo = true; t.AllowMixedRepo = true; }).Added);
 
             Assert.Throws<PushRefusedException>(() => Push("octo/open", new ScriptResult(), t => { t.AllowPublicRepo = true; t.AllowMixedRepo = true; }));
-            Assert.Throws<PushRefusedException>(() => Push("octo/bad name", Scripted("Tables/a.sql", "A")));
+            Assert.Throws<PushRefusedException>(() => Push("octo/bad name", Support.Scripted("Tables/a.sql", "A")));
         }
 
         [Fact]
@@ -88,9 +80,9 @@ namespace Calralio.AsBuilt.Tests
                 if (s != "Committing..." || moved) return;
                 moved = true;
                 // Someone else pushes between the plan and the branch update.
-                Push("octo/busy", Scripted("Views/other.sql", "O"));
+                Push("octo/busy", Support.Scripted("Views/other.sql", "O"));
             });
-            var r = Push("octo/busy", Scripted("Tables/a.sql", "A"), progress: progress);
+            var r = Push("octo/busy", Support.Scripted("Tables/a.sql", "A"), progress: progress);
             Assert.True(moved);
             Assert.Contains("Branch moved during push, retrying...", progress.Seen);
             Assert.Equal(1, r.Deleted);
@@ -100,7 +92,7 @@ namespace Calralio.AsBuilt.Tests
         [Fact]
         public void BadTokenIsBadCredentials()
         {
-            var ex = Assert.Throws<GitHubException>(() => Push("octo/db", Scripted("Tables/a.sql", "A"), token: "nope"));
+            var ex = Assert.Throws<GitHubException>(() => Push("octo/db", Support.Scripted("Tables/a.sql", "A"), token: "nope"));
             Assert.True(ex.IsBadCredentials);
             Assert.StartsWith("STANDIN:", ex.RequestId);
         }

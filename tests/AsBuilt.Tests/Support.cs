@@ -80,6 +80,14 @@ namespace Calralio.AsBuilt.Tests
             return gh;
         }
 
+        public static ScriptResult Scripted(params string[] pathsAndContents)
+        {
+            var r = new ScriptResult();
+            for (var i = 0; i < pathsAndContents.Length; i += 2)
+                r.Files.Add(new ScriptedFile { Path = pathsAndContents[i], Content = pathsAndContents[i + 1] });
+            return r;
+        }
+
         public static GitHubClient Client(GitHubStandIn gh, string token = null)
         {
             return new GitHubClient(token ?? gh.Token, "AsBuilt-Tests", gh.ApiUrl);
