@@ -87,7 +87,7 @@ namespace Calralio.AsBuilt
             }
             catch (Exception ex)
             {
-                list.Problem = "SQL Server Agent jobs could not be read (" + Innermost(ex) + ").";
+                list.Problem = "SQL Server Agent jobs could not be read: " + Innermost(ex);
                 return list;
             }
             list.Available = true;

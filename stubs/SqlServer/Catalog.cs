@@ -139,11 +139,6 @@ namespace Microsoft.SqlServer.Management.Smo
             }
         }
 
-        public int Count
-        {
-            get { return Items.Count; }
-        }
-
         public void Refresh()
         {
             _items = null;

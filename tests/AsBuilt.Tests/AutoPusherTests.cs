@@ -78,6 +78,11 @@ namespace Calralio.AsBuilt.Tests
             Until(() => Log.Contains("SQL01/Sales -> octo/auto-db: unchanged since the last push")
                 && Log.Contains("SQL01/server objects -> octo/auto-srv: unchanged since the last push"));
             Assert.DoesNotContain("octo/auto-db: failed", Log);
+
+            // The window's Turn off.
+            Settings.SetAutoPush("sql01", "SALES", false);
+            Assert.Null(Status("SQL01", "Sales"));
+            Assert.NotNull(Status("SQL01", null));
         }
 
         [Fact]
