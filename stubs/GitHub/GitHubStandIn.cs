@@ -410,22 +410,20 @@ namespace Calralio.AsBuilt.Stubs
             return PutCommit(BuildTree(files, ""), parent == null ? new List<string>() : new List<string> { parent }, message);
         }
 
-        static string Hash(string type, byte[] content, out byte[] raw)
+        static string Hash(string type, byte[] content)
         {
             var header = Encoding.ASCII.GetBytes(type + " " + content.Length + "\0");
             using (var sha1 = SHA1.Create())
             {
                 sha1.TransformBlock(header, 0, header.Length, null, 0);
                 sha1.TransformFinalBlock(content, 0, content.Length);
-                raw = sha1.Hash;
-                return string.Concat(raw.Select(b => b.ToString("x2")));
+                return string.Concat(sha1.Hash.Select(b => b.ToString("x2")));
             }
         }
 
         string PutBlob(byte[] bytes)
         {
-            byte[] raw;
-            var sha = Hash("blob", bytes, out raw);
+            var sha = Hash("blob", bytes);
             _blobs[sha] = bytes;
             return sha;
         }
@@ -437,8 +435,7 @@ namespace Calralio.AsBuilt.Stubs
             var when = 1767225600 + _commits.Count;
             sb.Append("author " + User + " <" + User + "@users.noreply.github.com> " + when + " +0000\n");
             sb.Append("committer GitHub <noreply@github.com> " + when + " +0000\n\n" + message);
-            byte[] raw;
-            var sha = Hash("commit", Encoding.UTF8.GetBytes(sb.ToString()), out raw);
+            var sha = Hash("commit", Encoding.UTF8.GetBytes(sb.ToString()));
             _commits[sha] = new Commit { Tree = tree, Parents = parents, Message = message };
             return sha;
         }
@@ -460,8 +457,7 @@ namespace Calralio.AsBuilt.Stubs
                 bytes.Write(head, 0, head.Length);
                 for (var i = 0; i < 40; i += 2) bytes.WriteByte(Convert.ToByte(e.Value.Sha.Substring(i, 2), 16));
             }
-            byte[] raw;
-            var sha = Hash("tree", bytes.ToArray(), out raw);
+            var sha = Hash("tree", bytes.ToArray());
             _trees[sha] = entries;
             return sha;
         }
