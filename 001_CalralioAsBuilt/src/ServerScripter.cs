@@ -62,7 +62,7 @@ namespace Calralio.AsBuilt
                 string hash = null;
                 if (hashes != null && l.LoginType == LoginType.SqlLogin) hashes.TryGetValue(l.Name, out hash);
                 Add(result, paths, scripter, "Logins", l.Name, l, progress, ct,
-                    hash == null ? null : "ALTER LOGIN " + Quote(l.Name) + " WITH PASSWORD = " + hash + " HASHED");
+                    hash == null ? null : new List<string> { "ALTER LOGIN " + Quote(l.Name) + " WITH PASSWORD = " + hash + " HASHED" });
             }
 
             foreach (ServerRole r in Sorted(server.Roles))
@@ -70,17 +70,15 @@ namespace Calralio.AsBuilt
                 var members = new List<string>();
                 foreach (string m in r.EnumMemberNames()) members.Add(m);
                 members.Sort(StringComparer.Ordinal);
-                var extra = new StringBuilder();
-                foreach (string m in members)
-                    extra.Append(extra.Length == 0 ? "" : "\r\nGO\r\n").Append("ALTER SERVER ROLE " + Quote(r.Name) + " ADD MEMBER " + Quote(m));
+                var extra = members.ConvertAll(m => "ALTER SERVER ROLE " + Quote(r.Name) + " ADD MEMBER " + Quote(m));
                 // A fixed role exists on every server; only who is in it is worth keeping.
                 if (r.IsFixedRole)
                 {
                     if (members.Count > 0)
-                        AddText(result, paths, "ServerRoles", r.Name, ScriptText.JoinBatches(new List<string> { extra.ToString() }));
+                        AddText(result, paths, "ServerRoles", r.Name, ScriptText.JoinBatches(extra));
                     continue;
                 }
-                Add(result, paths, scripter, "ServerRoles", r.Name, r, progress, ct, extra.Length == 0 ? null : extra.ToString());
+                Add(result, paths, scripter, "ServerRoles", r.Name, r, progress, ct, extra);
             }
 
             AddAll(result, paths, scripter, "LinkedServers", server.LinkedServers, progress, ct);
@@ -165,7 +163,7 @@ namespace Calralio.AsBuilt
         }
 
         static void Add(ScriptResult result, PathAllocator paths, Scripter scripter, string folder, string name,
-            SqlSmoObject obj, IProgress<string> progress, CancellationToken ct, string extra)
+            SqlSmoObject obj, IProgress<string> progress, CancellationToken ct, List<string> extra)
         {
             ct.ThrowIfCancellationRequested();
             string text;
@@ -174,7 +172,7 @@ namespace Calralio.AsBuilt
                 var batches = new List<string>();
                 StringCollection script = scripter.Script(new SqlSmoObject[] { obj });
                 foreach (string b in script) batches.Add(obj is Login ? RandomPassword.Replace(b, "PASSWORD=N'(random, not scripted)'") : b);
-                if (extra != null) batches.Add(extra);
+                if (extra != null) batches.AddRange(extra);
                 text = ScriptText.JoinBatches(batches);
             }
             catch (Exception ex)
