@@ -483,7 +483,7 @@ namespace Calralio.AsBuilt
 
         // Held for the whole push, and dies with this process. FileOptions.DeleteOnClose
         // (passed below) removes the lock file, so a crash leaves nothing behind.
-        private static FileStream TryLock(SavedTarget t)
+        internal static FileStream TryLock(SavedTarget t)
         {
             try
             {

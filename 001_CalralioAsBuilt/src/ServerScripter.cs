@@ -17,13 +17,13 @@ namespace Calralio.AsBuilt
     /// </summary>
     public static class ServerScripter
     {
-        /// <summary>
-        /// Folder heads a server-objects repository owns; none is shared with DatabaseScripter's.
-        /// </summary>
         // SMO gives a SQL login a new random password each time it scripts one; it is no secret, and
         // a fixed text keeps an unchanged login unchanged in the repository.
         static readonly Regex RandomPassword = new Regex(@"PASSWORD\s*=\s*N'(?:[^']|'')*'", RegexOptions.IgnoreCase);
 
+        /// <summary>
+        /// Folder heads a server-objects repository owns; none is shared with DatabaseScripter's.
+        /// </summary>
         public static readonly string[] OwnedFolders = new[]
         {
             "Logins", "ServerRoles", "LinkedServers", "Credentials", "ServerTriggers", "Agent", "Configuration"

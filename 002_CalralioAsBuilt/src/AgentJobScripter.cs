@@ -183,24 +183,23 @@ namespace Calralio.AsBuilt
         public static void AddTo(ScriptResult result, JobScriptResult jobs, bool pushSecrets)
         {
             var flagged = pushSecrets ? new HashSet<string>() : jobs.FlaggedJobs();
-            var written = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var f in jobs.Files) written.Add(f.Path);
+            var held = new HashSet<string>(StringComparer.Ordinal);
             foreach (var pair in jobs.PathByJob)
-            {
                 if (flagged.Contains(pair.Key))
                 {
                     result.Skipped.Add(Folder + ": " + pair.Key + " (possible password, not pushed)");
-                    result.KeepPaths.Add(pair.Value);
+                    held.Add(pair.Value);
                 }
-                else if (!written.Contains(pair.Value))
-                    result.KeepPaths.Add(pair.Value);
-            }
+            var pushed = new HashSet<string>(StringComparer.Ordinal);
             foreach (var f in jobs.Files)
             {
-                string name = null;
-                foreach (var pair in jobs.PathByJob) if (pair.Value == f.Path) name = pair.Key;
-                if (name == null || !flagged.Contains(name)) result.Files.Add(f);
+                if (held.Contains(f.Path)) continue;
+                result.Files.Add(f);
+                pushed.Add(f.Path);
             }
+            // A held job's file, and that of a job that failed to script, stay as the repository has them.
+            foreach (var path in jobs.PathByJob.Values)
+                if (!pushed.Contains(path)) result.KeepPaths.Add(path);
             result.Skipped.AddRange(jobs.Skipped);
         }
 

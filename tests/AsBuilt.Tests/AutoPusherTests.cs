@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using Calralio.AsBuilt.Stubs;
 using Xunit;
@@ -107,11 +105,8 @@ namespace Calralio.AsBuilt.Tests
         {
             Targets("{\"Server\":\"SQL01\",\"Database\":\"Warehouse\",\"Owner\":\"octo\",\"Repo\":\"locked-wh\",\"AutoPush\":true}");
             var dir = Path.Combine(Settings.DataFolder, "locks");
-            Directory.CreateDirectory(dir);
-            string name;
-            using (var sha = SHA1.Create())
-                name = string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes("sql01|warehouse|octo/locked-wh")).Take(8).Select(b => b.ToString("x2")));
-            using (new FileStream(Path.Combine(dir, name + ".lock"), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose))
+            // Another SSMS window holds the same lock while it pushes this target.
+            using (AutoPusher.TryLock(new SavedTarget { Server = "SQL01", Database = "Warehouse", Owner = "octo", Repo = "locked-wh" }))
                 Until(() => Log.Contains("SQL01/Warehouse -> octo/locked-wh: skipped: another SSMS window is pushing it"), "SQL01", "Warehouse");
             Assert.Null(_gh.Files("octo/locked-wh", "main"));
             Until(() => Log.Contains("SQL01/Warehouse -> octo/locked-wh: pushed"), "SQL01", "Warehouse");
