@@ -260,7 +260,12 @@ Exit codes: 0 pushed or already up to date, 1 error, 2 bad arguments.";
             else if (m.Equals("auto", StringComparison.OrdinalIgnoreCase))
             {
                 if (!list.StepInfoAvailable)
-                    Console.WriteLine("  warning: job steps could not be read, so 'auto' found nothing. Name the jobs instead.");
+                {
+                    Console.WriteLine("  warning: job steps could not be read, so 'auto' found nothing. Name the jobs instead. AgentJobs/ is left as it is.");
+                    // Nothing selected would otherwise count every job file in the repo as deleted.
+                    result.UnmanagedFolders.Add("AgentJobs");
+                    return;
+                }
                 names = AgentJobScripter.AutoSelect(list);
             }
             else

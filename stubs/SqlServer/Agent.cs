@@ -49,7 +49,20 @@ namespace Microsoft.SqlServer.Management.Smo.Agent
         public bool IsEnabled { get { return Catalog.Bool(Data, "enabled", true); } }
         public string Category { get { return Str("category", "[Uncategorized (Local)]"); } }
         public DateTime DateLastModified { get { return Modified; } }
-        public SmoCollection<JobStep> JobSteps { get { return new SmoCollection<JobStep>(() => Load<JobStep>(Owner, Data, "steps")); } }
+        /// <summary>A server whose "jobStepsReadable" is false has a login that sees the jobs but may not read their steps.</summary>
+        public SmoCollection<JobStep> JobSteps
+        {
+            get
+            {
+                return new SmoCollection<JobStep>(() =>
+                {
+                    if (!Catalog.Bool(Owner.Entry, "jobStepsReadable", true))
+                        throw new FailedOperationException("Refresh failed for JobStep.",
+                            new Exception("The EXECUTE permission was denied on the object 'sp_help_jobstep', database 'msdb', schema 'dbo'."));
+                    return Load<JobStep>(Owner, Data, "steps");
+                });
+            }
+        }
     }
 
     public sealed class JobStep : NamedSmoObject

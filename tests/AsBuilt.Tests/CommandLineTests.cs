@@ -138,6 +138,12 @@ namespace Calralio.AsBuilt.Tests
                 jobs = gh.Files("octo/jobs", "main").Keys.Where(k => k.StartsWith("AgentJobs/")).ToList();
                 Assert.Equal(new[] { "AgentJobs/Sales export.sql", "AgentJobs/Warehouse restock.sql" }, jobs);
 
+                // A login that cannot read job steps: auto finds nothing and the files stay.
+                Support.EditCatalog(null, doc => Support.Server(doc)["jobStepsReadable"] = false);
+                Assert.Contains("job steps could not be read", cli.Run(null, Push(gh, "octo/jobs", "--agent-jobs", "auto")).Out);
+                Assert.Equal(2, gh.Files("octo/jobs", "main").Keys.Count(k => k.StartsWith("AgentJobs/")));
+                Support.UseSample();
+
                 // Without the option the files are left alone; with none they go.
                 Assert.Contains("Already up to date", cli.Run(null, Push(gh, "octo/jobs")).Out);
                 cli.Run(null, Push(gh, "octo/jobs", "--agent-jobs", "none"));
