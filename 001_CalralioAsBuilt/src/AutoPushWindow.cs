@@ -160,8 +160,9 @@ namespace Calralio.AsBuilt
             }
             try
             {
-                // The path is quoted so a data folder with spaces opens as one file.
-                Process.Start("notepad.exe", "\"" + AutoPusher.LogPath + "\"");
+                // The path is quoted so a data folder with spaces opens as one file. Only this
+                // process's handle to notepad is released; notepad stays open.
+                using (Process.Start("notepad.exe", "\"" + AutoPusher.LogPath + "\"")) { }
             }
             catch (Exception ex)
             {

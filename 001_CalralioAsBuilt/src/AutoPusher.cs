@@ -38,7 +38,8 @@ namespace Calralio.AsBuilt
         /// </summary>
         private static int _busy;
 
-        // Per database, in memory. Lost on a restart, which only costs one longer run.
+        // Per saved target (database and repository), in memory. Lost on a restart, which only
+        // costs one longer run.
         private static readonly Dictionary<string, AutoPushState> _states =
             new Dictionary<string, AutoPushState>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
@@ -98,9 +99,10 @@ namespace Calralio.AsBuilt
         {
             lock (_gate)
             {
-                AutoPushState s;
-                if (_states.TryGetValue(Key(server, database), out s))
+                // Every saved target of this database, whichever repository it goes to.
+                foreach (AutoPushState s in _states.Values)
                 {
+                    if (Key(s.Server, s.Database) != Key(server, database)) continue;
                     // Cleared again in RunOneAsync's finally block, whether the push succeeded or
                     // not, so a failed push now does not repeat on every tick.
                     s.PushNow = true;
@@ -502,7 +504,9 @@ namespace Calralio.AsBuilt
         {
             lock (_gate)
             {
-                var key = Key(t.Server, t.Database);
+                // The repository is part of the key, so two targets of one database never share a
+                // fingerprint or timing.
+                var key = Key(t.Server, t.Database) + "|" + t.Owner + "/" + t.Repo;
                 AutoPushState s;
                 if (!_states.TryGetValue(key, out s))
                 {

@@ -56,7 +56,8 @@ namespace Calralio.AsBuilt.Tests
         public void PushesEachDueTargetThenFindsItUnchanged()
         {
             Assert.Contains(new System.ComponentModel.Design.CommandID(AsBuiltPackage.CommandSet, AsBuiltPackage.AutoPushWindowCommand), SsmsHost.Commands);
-            Targets("{\"Server\":\"SQL01\",\"Database\":\"Sales\",\"Owner\":\"octo\",\"Repo\":\"auto-db\",\"AutoPush\":true,\"AgentJobs\":[\"Sales nightly cleanup\"]}",
+            var sales = "{\"Server\":\"SQL01\",\"Database\":\"Sales\",\"Owner\":\"octo\",\"Repo\":\"auto-db\",\"AutoPush\":true,\"AgentJobs\":[\"Sales nightly cleanup\"]}";
+            Targets(sales,
                 "{\"Server\":\"SQL01\",\"Owner\":\"octo\",\"Repo\":\"auto-srv\",\"AutoPush\":true}",
                 "{\"Server\":\"SQL02\",\"Database\":\"Other\",\"Owner\":\"octo\",\"Repo\":\"other\",\"AutoPush\":true}",
                 "{\"Server\":\"SQL01\",\"Database\":\"Archive\",\"Owner\":\"octo\",\"Repo\":\"open\",\"AutoPush\":true}",
@@ -81,6 +82,10 @@ namespace Calralio.AsBuilt.Tests
             Settings.SetAutoPush("sql01", "SALES", false);
             Assert.Null(Status("SQL01", "Sales"));
             Assert.NotNull(Status("SQL01", null));
+
+            // The same database to a second repository has its own fingerprint, so it is pushed too.
+            Targets(sales, sales.Replace("auto-db", "auto-db2"));
+            Until(() => Log.Contains("SQL01/Sales -> octo/auto-db2: pushed to octo/auto-db2: 13 added"));
         }
 
         [Fact]
