@@ -130,17 +130,21 @@ namespace Calralio.AsBuilt
 
         public static string LoadToken()
         {
-            try
+            // Under the same lock as SaveToken, so a read never holds the file open while it is written.
+            lock (Gate)
             {
-                if (!File.Exists(TokenPath)) return null;
-                var bytes = ProtectedData.Unprotect(File.ReadAllBytes(TokenPath), Entropy, DataProtectionScope.CurrentUser);
-                var token = Encoding.UTF8.GetString(bytes);
-                return token.Length == 0 ? null : token;
-            }
-            catch (CryptographicException)
-            {
-                // Written by another user or machine: as good as no token.
-                return null;
+                try
+                {
+                    if (!File.Exists(TokenPath)) return null;
+                    var bytes = ProtectedData.Unprotect(File.ReadAllBytes(TokenPath), Entropy, DataProtectionScope.CurrentUser);
+                    var token = Encoding.UTF8.GetString(bytes);
+                    return token.Length == 0 ? null : token;
+                }
+                catch (CryptographicException)
+                {
+                    // Written by another user or machine: as good as no token.
+                    return null;
+                }
             }
         }
 

@@ -24,11 +24,26 @@ namespace Calralio.AsBuilt.Tests
 
         void Targets(params string[] targets)
         {
-            File.WriteAllText(Path.Combine(Settings.DataFolder, "settings.json"),
-                "{\"ApiUrl\":\"" + _gh.ApiUrl + "\",\"AutoPushMinutes\":0,\"Targets\":[" + string.Join(",", targets) + "]}");
+            // A tick still running may have settings.json open for reading; then the write is tried again.
+            for (var tries = 1; ; tries++)
+                try
+                {
+                    File.WriteAllText(Path.Combine(Settings.DataFolder, "settings.json"),
+                        "{\"ApiUrl\":\"" + _gh.ApiUrl + "\",\"AutoPushMinutes\":0,\"Targets\":[" + string.Join(",", targets) + "]}");
+                    return;
+                }
+                catch (IOException) when (tries < 50) { Thread.Sleep(100); }
         }
 
-        static string Log { get { return File.Exists(AutoPusher.LogPath) ? File.ReadAllText(AutoPusher.LogPath) : ""; } }
+        static string Log { get { return ReadShared(AutoPusher.LogPath); } }
+
+        /// <summary>Reads a file the host appends to, sharing it so an append at that moment is not lost.</summary>
+        static string ReadShared(string path)
+        {
+            if (!File.Exists(path)) return "";
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
 
         static string Status(string server, string database)
         {
@@ -96,7 +111,7 @@ namespace Calralio.AsBuilt.Tests
             Until(() => StatusBar("automatic pushes paused. GitHub rejected the sign-in"), "SQL01", "Warehouse");
             Assert.Contains("SQL01/Warehouse -> octo/wh: failed: GitHub rejected the sign-in (401)", Log);
             Until(() => (Status("SQL01", "Warehouse") ?? "").StartsWith("paused: GitHub rejected the sign-in"), "SQL01", "Warehouse");
-            Assert.Contains("401 during automatic push: github=True", File.ReadAllText(Path.Combine(Settings.DataFolder, "signin.log")));
+            Assert.Contains("401 during automatic push: github=True", ReadShared(Path.Combine(Settings.DataFolder, "signin.log")));
 
             Settings.SaveToken(_gh.Token);
             Until(() => Log.Contains("SQL01/Warehouse -> octo/wh: pushed to octo/wh"), "SQL01", "Warehouse");
