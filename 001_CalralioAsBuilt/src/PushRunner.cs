@@ -112,11 +112,11 @@ namespace Calralio.AsBuilt
             {
                 // This only inspects the existing head. An empty repository yields null here and
                 // passes the mixed-content check.
-                var existing = await TryHeadAsync(gh, owner, repoName,
+                var head = await TryHeadAsync(gh, owner, repoName,
                     BranchOrDefault(target, repo), ct).ConfigureAwait(false);
-                if (existing != null)
+                if (head != null)
                 {
-                    var files = await ListTreeAsync(gh, owner, repoName, existing, ct).ConfigureAwait(false);
+                    var files = await ListTreeAsync(gh, owner, repoName, head, ct).ConfigureAwait(false);
                     var warning = MixedRepoWarning(files, target.Kind, repo.FullName);
                     if (warning != null) throw new MixedRepoException(warning);
                 }
