@@ -111,9 +111,8 @@ namespace Calralio.AsBuilt
                 string text;
                 try
                 {
-                    System.Collections.Specialized.StringCollection batches = scripter.Script(new SqlSmoObject[] { it.Obj });
                     List<string> list = new List<string>();
-                    foreach (string b in batches) list.Add(b);
+                    foreach (string b in scripter.Script(new SqlSmoObject[] { it.Obj })) list.Add(b);
                     text = ScriptText.JoinBatches(list);
                 }
                 catch (Exception ex)
@@ -224,68 +223,68 @@ namespace Calralio.AsBuilt
         {
             List<Item> items = new List<Item>();
 
-            // The enc argument is never used; skip decisions come later from ApplyModuleAccess.
-            Action<string, string, string, SqlSmoObject, bool> add = delegate(string folder, string schema, string name, SqlSmoObject obj, bool enc)
+            // Skip decisions come later, from ApplyModuleAccess.
+            Action<string, string, string, SqlSmoObject> add = delegate(string folder, string schema, string name, SqlSmoObject obj)
             {
                 items.Add(new Item { Folder = folder, Schema = schema, Name = name, Obj = obj });
             };
 
             foreach (Schema sc in db.Schemas)
-                if (!sc.IsSystemObject) add("Schemas", null, sc.Name, sc, false);
+                if (!sc.IsSystemObject) add("Schemas", null, sc.Name, sc);
 
             ct.ThrowIfCancellationRequested();
             foreach (Table t in db.Tables)
-                if (!t.IsSystemObject) add("Tables", t.Schema, t.Name, t, false);
+                if (!t.IsSystemObject) add("Tables", t.Schema, t.Name, t);
 
             ct.ThrowIfCancellationRequested();
             foreach (View v in db.Views)
-                if (!v.IsSystemObject) add("Views", v.Schema, v.Name, v, false);
+                if (!v.IsSystemObject) add("Views", v.Schema, v.Name, v);
 
             ct.ThrowIfCancellationRequested();
             foreach (StoredProcedure sp in db.StoredProcedures)
-                if (!sp.IsSystemObject) add("StoredProcedures", sp.Schema, sp.Name, sp, false);
+                if (!sp.IsSystemObject) add("StoredProcedures", sp.Schema, sp.Name, sp);
 
             ct.ThrowIfCancellationRequested();
             foreach (UserDefinedFunction f in db.UserDefinedFunctions)
-                if (!f.IsSystemObject) add("Functions", f.Schema, f.Name, f, false);
+                if (!f.IsSystemObject) add("Functions", f.Schema, f.Name, f);
 
             ct.ThrowIfCancellationRequested();
             // Types, synonyms, sequences and storage objects are not filtered on IsSystemObject,
             // since their init fields were not warmed up.
             foreach (UserDefinedTableType tt in db.UserDefinedTableTypes)
-                add("Types/TableTypes", tt.Schema, tt.Name, tt, false);
+                add("Types/TableTypes", tt.Schema, tt.Name, tt);
 
             foreach (UserDefinedDataType u in db.UserDefinedDataTypes)
-                add("Types/DataTypes", u.Schema, u.Name, u, false);
+                add("Types/DataTypes", u.Schema, u.Name, u);
 
             foreach (UserDefinedType t in db.UserDefinedTypes)
-                add("Types/ClrTypes", t.Schema, t.Name, t, false);
+                add("Types/ClrTypes", t.Schema, t.Name, t);
 
             foreach (XmlSchemaCollection x in db.XmlSchemaCollections)
-                add("Types/XmlSchemaCollections", x.Schema, x.Name, x, false);
+                add("Types/XmlSchemaCollections", x.Schema, x.Name, x);
 
             ct.ThrowIfCancellationRequested();
             foreach (Synonym sy in db.Synonyms)
-                add("Synonyms", sy.Schema, sy.Name, sy, false);
+                add("Synonyms", sy.Schema, sy.Name, sy);
 
             foreach (Sequence sq in db.Sequences)
-                add("Sequences", sq.Schema, sq.Name, sq, false);
+                add("Sequences", sq.Schema, sq.Name, sq);
 
             foreach (DatabaseDdlTrigger tr in db.Triggers)
-                if (!tr.IsSystemObject) add("DatabaseTriggers", null, tr.Name, tr, false);
+                if (!tr.IsSystemObject) add("DatabaseTriggers", null, tr.Name, tr);
 
             foreach (PartitionFunction pf in db.PartitionFunctions)
-                add("Storage/PartitionFunctions", null, pf.Name, pf, false);
+                add("Storage/PartitionFunctions", null, pf.Name, pf);
 
             foreach (PartitionScheme ps in db.PartitionSchemes)
-                add("Storage/PartitionSchemes", null, ps.Name, ps, false);
+                add("Storage/PartitionSchemes", null, ps.Name, ps);
 
             foreach (FullTextCatalog fc in db.FullTextCatalogs)
-                add("Storage/FullTextCatalogs", null, fc.Name, fc, false);
+                add("Storage/FullTextCatalogs", null, fc.Name, fc);
 
             if (s.IncludeAssemblies)
                 foreach (SqlAssembly a in db.Assemblies)
-                    if (!a.IsSystemObject) add("Assemblies", null, a.Name, a, false);
+                    if (!a.IsSystemObject) add("Assemblies", null, a.Name, a);
 
             if (s.IncludeSecurity)
             {
@@ -293,11 +292,11 @@ namespace Calralio.AsBuilt
                 // exported.
                 foreach (DatabaseRole r in db.Roles)
                     if (!r.IsFixedRole && !string.Equals(r.Name, "public", StringComparison.OrdinalIgnoreCase))
-                        add("Security/Roles", null, r.Name, r, false);
+                        add("Security/Roles", null, r.Name, r);
 
                 foreach (User u in db.Users)
                     if (!u.IsSystemObject)
-                        add("Security/Users", null, u.Name, u, false);
+                        add("Security/Users", null, u.Name, u);
             }
 
             return items;
@@ -380,9 +379,8 @@ namespace Calralio.AsBuilt
         /// <summary>SMO wraps real failures several levels deep; the bottom one names the cause.</summary>
         private static string Innermost(Exception ex)
         {
-            Exception e = ex;
-            while (e.InnerException != null) e = e.InnerException;
-            return e.Message;
+            while (ex.InnerException != null) ex = ex.InnerException;
+            return ex.Message;
         }
 
         private static void Report(IProgress<string> p, string text)
