@@ -120,10 +120,10 @@ namespace Calralio.AsBuilt
 
         private void Reload()
         {
-            object selected = _list.SelectedItem;
+            Row selected = _list.SelectedItem as Row;
             // The selection is remembered by server and database, because each reload builds new
             // Row objects and the old item is no longer in the list.
-            string selectedKey = selected is Row ? ((Row)selected).Server + "|" + ((Row)selected).Database : null;
+            string selectedKey = selected != null ? selected.Server + "|" + selected.Database : null;
 
             var rows = new List<Row>();
             foreach (AutoPushState s in AutoPusher.Snapshot())
